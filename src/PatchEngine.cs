@@ -13,7 +13,7 @@ using System.Web.Script.Serialization;
 
 internal sealed class PatchEngine
 {
-	private static readonly HashSet<string> folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ini", "data", "c3", "map", "ani", "sound" };
+	internal static readonly HashSet<string> folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ini", "data", "c3", "map", "ani", "sound" };
 	private static readonly HashSet<string> forbidden = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".exe", ".bat", ".ps1", ".sys" };
 	private static bool IsGraphicsDll(string name) { return name.Equals("d3d8.dll", StringComparison.OrdinalIgnoreCase) || name.Equals("d3d8to9.dll", StringComparison.OrdinalIgnoreCase); }
 	internal const string PublicKeyXml = "<RSAKeyValue><Modulus>lyumXJ7ynj/nNh0snADVMkQuMy1Q8x/VJn6P3h0EJomeBt38D9pB8jTfT7B0Hedf6iW46RIccLBNGSE7LLPgm26cGkVT976DSIbawKWsmKbnW0Uxfz0vzCVh5sx6npqXNjfNV78MfqrOKlWfkS2E1Vek40WRdxGrN9VzR/RlUSJH/wzXq/CB+rCTrRZwVmRuHt1d6mnorNmZZUTvzN0RNG/HmWWiMYUsh30FcCsGBAkGPT67cYTlMs91QdySxhPf1+KbBHd5BDfNZrjhOyTQIYvboXtT0KBMmD8wYvp+Ncj+XDdQkervshZZC16Wu9epLQznU8mW7p6L09LvP9jj+qmUoUVQozx3xRYBQXPM1aKLJRNuDtAj4eNp+60ZVpOClyJ3BEofyCgf6lveU1P8tMjOrdGUAx827rg6RNApLs2gvgkwW9TPUDfiRzZx4FVE0+bBTwmW8Kfsp6UqWMTMoPmS7gtETSrzbFRRmCSKA2bVHLZ940WOqGiNB1VDi9Xt</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
