@@ -17,6 +17,6 @@ if [ ! -d "$client" ]; then
   cp -r "$top/stubs/client/." "$client/"
   cp "$top/bin/stubs/Conquer.exe" "$client/"
 fi
-cp "$top/bin/play/play.exe" "$client/"
+cmp -s "$top/bin/play/play.exe" "$client/play.exe" || cp "$top/bin/play/play.exe" "$client/"
 cd "$client"
 LD_LIBRARY_PATH="$top/bin/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" exec mono play.exe "$@"
