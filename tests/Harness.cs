@@ -153,12 +153,20 @@ public sealed class Driver : MarshalByRefObject
     /// </summary>
     public void Stop()
     {
-        foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToArray())
+        foreach (Form form in Forms().Reverse())
             try { form.Invoke(new Action(form.Close)); } catch (Exception) { }
         thread.Join(10000);
     }
 
-    private static LauncherForm Form { get { return Application.OpenForms.OfType<LauncherForm>().FirstOrDefault(); } }
+    /// <summary>
+    /// The open windows; the list can change under a reader while a window closes itself.
+    /// </summary>
+    private static Form[] Forms()
+    {
+        while (true) try { return Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { }
+    }
+
+    private static LauncherForm Form { get { return Forms().OfType<LauncherForm>().FirstOrDefault(); } }
     private static T Field<T>(string name) { return (T)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form); }
 
     private static T On<T>(Func<LauncherForm, T> read)
@@ -187,7 +195,7 @@ public sealed class Driver : MarshalByRefObject
     public string List(string combo) { return On(f => { var c = Field<ComboBox>(combo); return (c.Enabled ? "" : "disabled ") + c.SelectedItem + ": " + string.Join(", ", c.Items.Cast<object>()); }); }
     public void Select(string combo, int index) { On(f => Field<ComboBox>(combo).SelectedIndex = index); }
 
-    private static Form Box { get { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"); } }
+    private static Form Box { get { return Forms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"); } }
 
     /// <summary>
     /// The text of the message box on screen, or null.
