@@ -282,7 +282,7 @@ internal sealed class PatchEngine
 		if (state == null || !SafeId(state.lastPatch)) throw new InvalidDataException("Invalid patchstate.json");
 		return state.lastPatch;
 	}
-	static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
+	internal static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
 	private static void Download(Uri uri, Uri origin, bool local, PatchInfo patch, string output)
 	{
 		ValidateUrl(origin, uri, local);
