@@ -6,11 +6,11 @@ using Xunit;
 /// </summary>
 public class CheckTests
 {
-    private static string Checked(Client client)
+    private static Driver Checked(Client client)
     {
         var launcher = client.Start();
         Client.Wait(() => launcher.Repair, "the check to end");
-        return launcher.Status;
+        return launcher;
     }
 
     [Fact]
@@ -22,8 +22,7 @@ public class CheckTests
             server.Put("/patch/manifest.json", LocalServer.UnsignedManifest("p1", new string('a', 64)));
             client.Server(server);
             File.Delete(client.PathOf("data/ItemType.dat"));
-            var launcher = client.Start();
-            Client.Wait(() => launcher.Repair, "the check to end");
+            var launcher = Checked(client);
             Assert.Equal("Check/repair incomplete: Patch manifest signature is invalid You can still play.", launcher.Status);
             Assert.True(launcher.Ready);
             Assert.Equal(new[] { "/patch/manifest.json" }, server.Asked);
@@ -39,7 +38,7 @@ public class CheckTests
             server.Put("/patch/repair-v6/manifest.json", LocalServer.UnsignedManifest("manifest-json", new string('a', 64)));
             client.Server(server);
             File.Delete(client.PathOf("manifest.json"));
-            Assert.Equal("Check/repair incomplete: Patch manifest signature is invalid You can still play.", Checked(client));
+            Assert.Equal("Check/repair incomplete: Patch manifest signature is invalid You can still play.", Checked(client).Status);
             Assert.Equal(new[] { "/patch/repair-v6/manifest.json" }, server.Asked);
         }
     }
@@ -69,8 +68,7 @@ public class CheckTests
         using (var client = new Client())
         {
             File.Delete(client.PathOf("Conquer.exe"));
-            var launcher = client.Start();
-            Client.Wait(() => launcher.Repair, "the check to end");
+            var launcher = Checked(client);
             Assert.Equal("Conquer.exe is missing. Please repair the client.", launcher.Status);
             Assert.False(launcher.Ready);
         }
@@ -80,11 +78,11 @@ public class CheckTests
     public void BackupAndReadOnlyFoldersStopTheCheck()
     {
         using (var client = new Client(".last-good"))
-            Assert.StartsWith("Check/repair incomplete: This is the launcher's backup folder.", Checked(client));
+            Assert.StartsWith("Check/repair incomplete: This is the launcher's backup folder.", Checked(client).Status);
         using (var client = new Client())
         {
             client.MakeReadOnly();
-            Assert.StartsWith("Check/repair incomplete: This folder is read-only.", Checked(client));
+            Assert.StartsWith("Check/repair incomplete: This folder is read-only.", Checked(client).Status);
         }
     }
 }
