@@ -59,8 +59,9 @@ internal sealed class LauncherForm : Form {
         Uri discordUri;
         // The Discord button appears only for an absolute https link. Otherwise Website moves into
         // its slot.
-        discord.Visible = Uri.TryCreate(discordUrl, UriKind.Absolute, out discordUri) && discordUri.Scheme == Uri.UriSchemeHttps;
-        if (discord.Visible) discord.Click += (s, e) => OpenLink(discordUrl);
+        bool showDiscord = Uri.TryCreate(discordUrl, UriKind.Absolute, out discordUri) && discordUri.Scheme == Uri.UriSchemeHttps;
+        discord.Visible = showDiscord;
+        if (showDiscord) discord.Click += (s, e) => OpenLink(discordUrl);
         else website.Left = 841;
 
         PrepareText(news, NewsCard);
@@ -536,6 +537,7 @@ internal sealed class LauncherForm : Form {
             // The 8.3 form is used when the path has spaces or non-ASCII characters.
             string gameDir = SafeStartPath(root.TrimEnd(Path.DirectorySeparatorChar));
             PreferHighPerformanceGpu(Path.Combine(gameDir, "Conquer.exe"));
+            ClearCompatFlags();
             ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(gameDir, "Conquer.exe"), "blacknull");
             startInfo.WorkingDirectory = gameDir;
             startInfo.UseShellExecute = false;

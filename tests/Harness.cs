@@ -11,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -188,6 +189,23 @@ public sealed class Driver : MarshalByRefObject
     public void Play() { Post(f => Field<Button>("play").PerformClick()); }
     public void ClickRepair() { Post(f => Field<Button>("repair").PerformClick()); }
     public string Text(string box) { return On(f => Field<RichTextBox>(box).Text); }
+
+    /// <summary>
+    /// Where a button of the top bar stands: its left edge, or "hidden".
+    /// </summary>
+    public string Place(string button) { return On(f => { var b = Field<Control>(button); return b.Visible ? b.Left.ToString() : "hidden"; }); }
+
+    /// <summary>
+    /// The programs that have a compatibility mode set, as this domain's registry holds them.
+    /// </summary>
+    public string[] Layers(params string[] add)
+    {
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers"))
+        {
+            foreach (string exe in add) key.SetValue(exe, "WIN7RTM");
+            return key.GetValueNames();
+        }
+    }
 
     /// <summary>
     /// The items of a list, the selected one first, and whether it is enabled.

@@ -28,6 +28,8 @@ public class LaunchTests
             client.Write(".play-work/backup-p2-a/pending-start", "p2");
             client.Write(".play-work/backup-p1-b/00000.bak", "kept after a failed rollback");
             var launcher = client.Start();
+            string sibling = client.Root + "2/Conquer.exe";
+            launcher.Layers(client.PathOf("Conquer.exe"), client.PathOf("data/tool.exe"), sibling);
             Client.Wait(() => launcher.Ready, "the check to end");
             Assert.Equal("Ready to play", launcher.Status);
             Assert.Equal(100, launcher.Percent);
@@ -41,6 +43,7 @@ public class LaunchTests
                 Assert.Contains("FullScreen=1", client.Read("Config.ini"));
                 Assert.Contains("ScreenModeRecord=2\nScrWidth=1024\nScrHeight=768", client.Read("ini/GameSetUp.ini"));
                 Assert.Contains("Mode=Fullscreen\r\nModeChosen=1\r\nWidth=1024\r\nHeight=768", File.ReadAllText(client.Settings));
+                Assert.Equal(new[] { sibling }, launcher.Layers().Where(name => name.StartsWith(client.Root)));
                 Client.End(game);
             }
             Client.Wait(() => !launcher.Open, "the launcher to close");

@@ -53,6 +53,21 @@ public class StartTests
         }
     }
 
+    [Theory]
+    [InlineData("https://discord.example/invite/abc", "744", "841")]
+    [InlineData("http://discord.example/invite/abc", "841", "hidden")]
+    public void DiscordButtonStandsBesideWebsiteOnlyForAnHttpsLink(string link, string website, string discord)
+    {
+        using (var client = new Client())
+        {
+            client.Write("play.ini", "DiscordUrl=" + link + "\r\n");
+            var launcher = client.Start();
+            Client.Wait(() => launcher.Visible, "the window");
+            Assert.Equal(website, launcher.Place("website"));
+            Assert.Equal(discord, launcher.Place("discord"));
+        }
+    }
+
     [Fact]
     public void PendingLauncherIsSwappedInAndStartedWithTheSameArguments()
     {
