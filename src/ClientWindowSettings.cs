@@ -50,10 +50,10 @@ internal static class ClientWindowSettings
     /// </summary>
     static void Set(string path, string key, string value)
     {
-        string text = File.Exists(path) ? File.ReadAllText(path) : "[config]\r\n";
+        string text = File.Exists(path) ? File.ReadAllText(path, Encoding.Default) : "[config]\r\n";
         // The i and m flags make the match case-insensitive and let ^ match at each line start.
         // The value stops before the line break, so the CRLF stays.
-        string pattern = @"(?im)^\s*" + Regex.Escape(key) + @"\s*=\s*[^\r\n]*";
+        string pattern = @"(?im)^\s*" + Regex.Escape(key) + @"\s*=[ \t]*[^\r\n]*";
         if (Regex.IsMatch(text, pattern)) text = Regex.Replace(text, pattern, key + "=" + value);
         else text += (text.EndsWith("\n") ? "" : "\r\n") + key + "=" + value + "\r\n";
         File.WriteAllText(path, text, Encoding.Default);

@@ -369,7 +369,7 @@ internal sealed class LauncherForm : Form {
         options.Width = windowChoice == 0 ? 800 : 1024;
         options.Height = windowChoice == 0 ? 600 : 768;
         options.Mode = mode.SelectedItem == null ? "Fullscreen" : mode.SelectedItem.ToString();
-        options.FpsLimit = 60;
+        options.FpsLimit = LauncherOptions.Load(root).FpsLimit;
         return options;
     }
 

@@ -92,6 +92,6 @@ internal sealed class LauncherOptions
         // Validation runs before any write, so invalid values leave the file untouched.
         if ((Width != 800 && Width != 1024) || Height != (Width == 800 ? 600 : 768) || !new[] { "Windowed", "Fullscreen" }.Contains(Mode) || !new[] { 0, 30, 40, 60 }.Contains(FpsLimit)) throw new InvalidDataException("Invalid launcher settings");
         string settings = SettingsPath;
-        Set(settings, null, "Mode", Mode); Set(settings, null, "ModeChosen", "1"); Set(settings, null, "Width", Width.ToString()); Set(settings, null, "Height", Height.ToString());
+        Set(settings, null, "Mode", Mode); Set(settings, null, "ModeChosen", "1"); Set(settings, null, "Width", Width.ToString()); Set(settings, null, "Height", Height.ToString()); Set(settings, null, "FpsLimit", FpsLimit.ToString());
     }
 }

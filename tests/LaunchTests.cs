@@ -27,6 +27,8 @@ public class LaunchTests
         {
             client.Write(".play-work/backup-p2-a/pending-start", "p2");
             client.Write(".play-work/backup-p1-b/00000.bak", "kept after a failed rollback");
+            client.Write("ini/GameSetUp.ini", "[ScreenMode]\nScreenModeRecord=\nColorDepth=32\nScrWidth=800\nScrHeight=600\n");
+            client.Write("wdf-buffer.ini", "[screen]\nFpsLimit=30\n");
             var launcher = client.Start();
             string sibling = client.Root + "2/Conquer.exe";
             launcher.Layers(client.PathOf("Conquer.exe"), client.PathOf("data/tool.exe"), sibling);
@@ -41,8 +43,8 @@ public class LaunchTests
                 Assert.Contains("RALDANO_RENDER_W=1024", environment);
                 Assert.Contains("RALDANO_RENDER_H=768", environment);
                 Assert.Contains("FullScreen=1", client.Read("Config.ini"));
-                Assert.Contains("ScreenModeRecord=2\nScrWidth=1024\nScrHeight=768", client.Read("ini/GameSetUp.ini"));
-                Assert.Contains("Mode=Fullscreen\r\nModeChosen=1\r\nWidth=1024\r\nHeight=768", File.ReadAllText(client.Settings));
+                Assert.Contains("ScreenModeRecord=2\nColorDepth=32\nScrWidth=1024\nScrHeight=768", client.Read("ini/GameSetUp.ini"));
+                Assert.Contains("Mode=Fullscreen\r\nModeChosen=1\r\nWidth=1024\r\nHeight=768\r\nFpsLimit=30", File.ReadAllText(client.Settings));
                 Assert.Equal(new[] { sibling }, launcher.Layers().Where(name => name.StartsWith(client.Root)));
                 Client.End(game);
             }
