@@ -58,7 +58,7 @@ internal sealed class PatchEngine
 		if (name == "manifest.json" || ClientIntegrity.RuntimeFiles.Contains(name, StringComparer.OrdinalIgnoreCase))
 		{
 			try { RepairRuntime(name, expected); }
-			catch (WebException ex) { var response = ex.Response as HttpWebResponse; if (name == "manifest.json" || response == null || response.StatusCode != HttpStatusCode.NotFound) throw; RepairFromPatches(name, expected); }
+			catch (WebException ex) { var response = ex.Response as HttpWebResponse; if (name == "manifest.json" || response == null || response.StatusCode != HttpStatusCode.NotFound) throw; response.Close(); RepairFromPatches(name, expected); }
 			return;
 		}
 		RepairFromPatches(name, expected);
