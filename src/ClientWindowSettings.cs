@@ -17,7 +17,7 @@ internal static class ClientWindowSettings
     private delegate bool EnumProc(IntPtr window, IntPtr param);
     public static int SelectedWidth = 1024;
     public static int SelectedHeight = 768;
-    const int GWL_STYLE = -16, WS_CAPTION = unchecked((int)0x00C00000), WS_THICKFRAME = unchecked((int)0x00040000), WS_POPUP = unchecked((int)0x80000000);
+    const int GWL_STYLE = -16, WS_CAPTION = 0x00C00000, WS_THICKFRAME = 0x00040000, WS_POPUP = unchecked((int)0x80000000);
     const uint SWP_FRAMECHANGED = 0x0020, SWP_SHOWWINDOW = 0x0040, SWP_NOZORDER = 0x0004, MONITOR_DEFAULTTONEAREST = 2, GW_OWNER = 4;
     struct RECT { public int Left, Top, Right, Bottom; }
     struct MONITORINFO { public int cbSize; public RECT rcMonitor, rcWork; public uint dwFlags; }
