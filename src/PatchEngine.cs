@@ -94,7 +94,7 @@ internal sealed class PatchEngine
 				{
 					var matches = zip.Entries.Where(e => string.Equals(e.FullName, name, StringComparison.OrdinalIgnoreCase)).ToArray();
 					if (matches.Length == 0) continue;
-					if (matches.Length != 1 || matches[0].Length > 419430400) throw new InvalidDataException("Invalid repair archive entry");
+					if (matches.Length != 1 || matches[0].Length > MaxExpanded) throw new InvalidDataException("Invalid repair archive entry");
 					ValidateEntry(matches[0]);
 					matches[0].ExtractToFile(output);
 				}
