@@ -403,10 +403,10 @@ internal sealed class PatchEngine
 		}
 				if (entries.Count == 0 && deletes.Count == 0 || entries.Count > MaxFiles) throw new InvalidDataException("Invalid file count");
 				int firstD3d8 = entries.FindIndex(e => String.Equals(e.FullName, "d3d8.dll", StringComparison.OrdinalIgnoreCase));
-				int firstD3dNine = entries.FindIndex(e => String.Equals(e.FullName, "d3d8to9.dll", StringComparison.OrdinalIgnoreCase));
+				int firstD3d8to9 = entries.FindIndex(e => String.Equals(e.FullName, "d3d8to9.dll", StringComparison.OrdinalIgnoreCase));
 				// d3d8to9.dll must come before d3d8.dll in archive order, so it is written first.
-				if (firstD3d8 >= 0 && firstD3dNine >= 0 && firstD3dNine > firstD3d8) throw new InvalidDataException("d3d8to9.dll must precede d3d8.dll");
-				if (firstD3d8 >= 0 || firstD3dNine >= 0) { if (GameRunningHere()) throw new IOException("Close the game and start play.exe again"); }
+				if (firstD3d8 >= 0 && firstD3d8to9 >= 0 && firstD3d8to9 > firstD3d8) throw new InvalidDataException("d3d8to9.dll must precede d3d8.dll");
+				if (firstD3d8 >= 0 || firstD3d8to9 >= 0) { if (GameRunningHere()) throw new IOException("Close the game and start play.exe again"); }
 				// Each existing graphics DLL is opened exclusively before anything is written. If
 				// another process holds one, the patch fails while no file has changed yet.
 				for (int j = 0; j < entries.Count; j++) if (IsGraphicsDll(entries[j].FullName) && File.Exists(targets[j])) { try { using (new FileStream(targets[j], FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } } catch (IOException ex) { throw new IOException("Close the game and start play.exe again", ex); } }
