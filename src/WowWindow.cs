@@ -17,7 +17,7 @@ using System.Web.Script.Serialization;
 internal sealed class WowWindow : Window
 {
     private readonly bool preview;
-    private readonly Canvas c = new Canvas { Width = 1120, Height = 630, ClipToBounds = true };
+    private readonly Canvas canvas = new Canvas { Width = 1120, Height = 630, ClipToBounds = true };
     private readonly LauncherForm logic = new LauncherForm();
     private readonly DispatcherTimer frame = new DispatcherTimer();
     private readonly DispatcherTimer tick = new DispatcherTimer();
@@ -86,12 +86,12 @@ internal sealed class WowWindow : Window
         Background = B("#050b16");
         // The Viewbox scales the fixed 1120x630 canvas, so every position in this class is in
         // canvas units, whatever the window size.
-        Content = new Viewbox { Child = c };
+        Content = new Viewbox { Child = canvas };
         BuildBackdrop(); BuildHeader(); BuildControls(); BindWindow();
     }
     private T At<T>(T el, double x, double y, double w, double h) where T : FrameworkElement
     {
-        el.Width = w; el.Height = h; Canvas.SetLeft(el, x); Canvas.SetTop(el, y); c.Children.Add(el); return el;
+        el.Width = w; el.Height = h; Canvas.SetLeft(el, x); Canvas.SetTop(el, y); canvas.Children.Add(el); return el;
     }
     private Border Box(double x, double y, double w, double h, Brush b) { return At(new Border { Background = b, IsHitTestVisible = false }, x, y, w, h); }
     private TextBlock Label(string s, double x, double y, double w, double h, int size, string color)
@@ -114,10 +114,10 @@ internal sealed class WowWindow : Window
     private void BuildBackdrop()
     {
         ImageBrush hero = new ImageBrush(Embedded("hero.jpg")) { Stretch = Stretch.UniformToFill };
-        c.Background = hero;
+        canvas.Background = hero;
         // Dragging starts only when the press lands on the canvas itself. The decorative boxes are
         // not hit-testable, so presses over them reach the canvas.
-        c.MouseLeftButtonDown += delegate(object o, MouseButtonEventArgs e) { if (e.OriginalSource == c) DragMove(); };
+        canvas.MouseLeftButtonDown += delegate(object o, MouseButtonEventArgs e) { if (e.OriginalSource == canvas) DragMove(); };
         Box(0, 0, 1120, 630, Grad("#ba050b16", "#00050b16", 0));
         Box(0, 0, 1120, 115, Grad("#ce050b16", "#00050b16", 90));
         Box(0, 335, 1120, 295, Grad("#00050b16", "#fb050b16", 90));
@@ -248,7 +248,7 @@ internal sealed class WowWindow : Window
         // window's scaled size.
         var b = new RenderTargetBitmap(1120, 630, 96, 96, PixelFormats.Pbgra32);
         var v = new DrawingVisual();
-        using (var d = v.RenderOpen()) d.DrawRectangle(new VisualBrush(c), null, new Rect(0, 0, 1120, 630));
+        using (var d = v.RenderOpen()) d.DrawRectangle(new VisualBrush(canvas), null, new Rect(0, 0, 1120, 630));
         b.Render(v);
         var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(b));
         using (var stream = File.Create(Path.Combine(dir, "launcher-v7d.png"))) encoder.Save(stream);
